@@ -1,0 +1,35 @@
+using System;
+using System.Timers;
+using HectorService;
+
+namespace HectorServer
+{
+    class Program
+    {
+        static Main mainProgram;
+        static Timer keyCheck;
+
+        [MTAThread]
+        static void Main(string[] args)
+        {
+            mainProgram = new Main();
+            Console.CancelKeyPress += new ConsoleCancelEventHandler(Console_CancelKeyPress);            
+            mainProgram.Start(false);
+        }
+
+        private static void Console_CancelKeyPress(object sender, ConsoleCancelEventArgs e)
+        {
+            // Cancel is left false, so the process still terminates once Stop returns.
+            mainProgram.Stop();
+        }
+        private static void KeyCheck_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            if (Console.KeyAvailable)
+            {
+                while (Console.KeyAvailable) Console.ReadKey();
+
+                mainProgram.Stop();
+            }
+        }
+    }
+}

@@ -1,0 +1,73 @@
+using System.Drawing;
+using System.Net;
+using BriveTix.FrameTypes;
+using System.Drawing.Imaging;
+using System.IO;
+
+namespace BriveTix.GraphicsObjects
+{
+    public class GraphicsImage : GraphicsObject
+    {
+        string _filePath;
+
+        public string Path 
+        { 
+            get { return _filePath; } 
+            set
+            {
+                if(_filePath != value)
+                {
+                    _filePath = value;
+                    Draw();
+                }
+            }
+        }
+
+        public GraphicsImage(string path)
+        {
+            Type = "image";
+            _filePath = path;
+        }
+
+        public override void Draw()
+        {
+            if (_filePath != null)
+            {
+                Bitmap bmp;
+
+                if (_filePath.StartsWith("http://") || _filePath.StartsWith("https://"))
+                {
+                    WebRequest request = WebRequest.Create(_filePath);
+                    WebResponse response = request.GetResponse();
+                    Stream responseStream = response.GetResponseStream();
+                    bmp = new Bitmap(responseStream);
+                }
+                else
+                {
+                    if (File.Exists(_filePath))
+                    {
+                        bmp = new Bitmap(_filePath);
+                    }
+                    else
+                    {
+                        return;
+                    }
+                }
+
+                VideoFrame vFrame = new VideoFrame(bmp.Width, bmp.Height);
+
+                BitmapData bData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+
+                VideoFrame.memcpyWin(vFrame.FramePtr, bData.Scan0, (System.UIntPtr)(ulong)(bmp.Width * bmp.Height * 3));
+
+                bmp.UnlockBits(bData);
+
+                var gFrame = new GraphicsFrame(Properties.X, Properties.Y);
+                gFrame.BackgroundImage = vFrame;
+                gFrame.Properties = Properties.Clone();
+
+                Output = gFrame;
+            }
+        }
+    }
+}

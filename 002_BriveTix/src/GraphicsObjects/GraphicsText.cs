@@ -1,0 +1,82 @@
+using BriveTix.FrameTypes;
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Windows.Forms;
+
+
+
+namespace BriveTix.GraphicsObjects
+{
+    public class GraphicsText : GraphicsObject
+    {
+        string _text;
+        Font _font;
+        Color _foreColor = Color.White;
+
+        public string Text
+        {
+            get { return _text; }
+            set
+            {
+                _text = value;
+                Draw();
+            }
+        }
+
+        public Font Font 
+        { 
+            get
+            {
+                return _font; 
+            }
+            set 
+            { 
+                _font = value;
+            } 
+        }
+
+        public Color ForeColor
+        {
+            get
+            {
+                return _foreColor;
+            }
+            set
+            {
+                _foreColor = value;
+            }
+        }
+
+        public GraphicsText(string text)
+        {
+            Type = "text";
+            Font = new Font(FontFamily.GenericSansSerif, 12);
+            _text = text;
+        }
+
+        public override void Draw()
+        {
+            Size txtSize = TextRenderer.MeasureText(_text, Font);
+
+            Bitmap bmp = new Bitmap(txtSize.Width, txtSize.Height, PixelFormat.Format32bppArgb);
+            Graphics g = Graphics.FromImage(bmp);
+            g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+            g.DrawString(_text, Font, new SolidBrush(ForeColor), new Point(0, 0));
+
+            VideoFrame vFrame = new VideoFrame(bmp.Width, bmp.Height, true);
+
+            var bData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+
+            VideoFrame.memcpyWin(vFrame.FramePtr, bData.Scan0, (UIntPtr)(ulong)(bmp.Width * bmp.Height * 4));
+
+            bmp.UnlockBits(bData);
+
+			var gFrame = new GraphicsFrame(Properties.X, Properties.Y);
+            gFrame.Properties = Properties.Clone();
+            gFrame.BackgroundImage = vFrame;
+
+            Output = gFrame;
+        }
+    }
+}
