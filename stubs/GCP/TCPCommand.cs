@@ -1,0 +1,20 @@
+// Replacement for the GCP library's TCPCommand (not the original library): a message pushed to
+// every client of a GCPServer, written from how this project's code builds it.
+using System.Collections.Generic;
+
+namespace GCP
+{
+    public class TCPCommand
+    {
+        public string Command;
+        public List<object> Payload;
+        public object Data;
+
+        public TCPCommand(string command, List<object> payload, object data = null)
+        {
+            Command = command;
+            Payload = payload;
+            Data = data;
+        }
+    }
+}
