@@ -163,12 +163,12 @@ namespace BriveTix.IO {
             // and recording inputs unless TransportOverride is set, so the recording drives these
             // connections.
             if (ExternalSource) { 
-                if (ParentDevice.Transport.CurrentMode == IOTransport.TransportMode.Playing && !TransportOverride) {
+                if (ParentDevice.Transport.CurrentMode == IOTransport.TransportMode.Playback && !TransportOverride) {
                     return;
                 }
             }
             if (RecordEnabled) {
-                if(ParentDevice.Transport.CurrentMode == IOTransport.TransportMode.Playing && !TransportOverride) {
+                if(ParentDevice.Transport.CurrentMode == IOTransport.TransportMode.Playback && !TransportOverride) {
                     return;
                 }
             }
