@@ -56,7 +56,7 @@ namespace BriveTix.Comms
             ScratchDrive.OnValueChanged = (BriveTix.IO.IOOption value) =>
             {
                 // Change the server's base working directory to which ever folder was selected.
-                Helpers.Settings.SetSetting("Scratch", value.GetValue());
+                Settings.SetSetting("Scratch", value.GetValue());
             };
 
             this.Options.Add("Scratch", ScratchDrive);
@@ -68,7 +68,7 @@ namespace BriveTix.Comms
                 // A value that does not parse as a bool leaves the setting unchanged.
                 if (bool.TryParse(changed.Value, out bool result))
                 {
-                    Helpers.Settings.SetSetting("UseHWCompression", result);
+                    Settings.SetSetting("UseHWCompression", result);
                 }
             };
 
@@ -79,8 +79,8 @@ namespace BriveTix.Comms
             {
                 if (bool.TryParse(changed.Value, out bool result))
                 {
-                    Helpers.Settings.SetSetting("Compression", result);
-                    Helpers.Settings.EnableCompressionOnRecord = result;
+                    Settings.SetSetting("Compression", result);
+                    Settings.EnableCompressionOnRecord = result;
                 }
             };
             this.Options.Add("Compress while recording", option);

@@ -1,5 +1,4 @@
 using BriveTix.GraphicsObjects;
-using BriveTix.GraphicsObjects.Controls;
 using GCP;
 using System.Collections.Generic;
 using System;
