@@ -14,6 +14,9 @@ namespace HectorServer
         {
             mainProgram = new Main();
             Console.CancelKeyPress += new ConsoleCancelEventHandler(Console_CancelKeyPress);            
+            keyCheck = new Timer(100);
+            keyCheck.Elapsed += KeyCheck_Elapsed;
+            keyCheck.Start();
             mainProgram.Start(false);
         }
 

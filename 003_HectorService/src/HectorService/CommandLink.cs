@@ -9,6 +9,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace HectorService
 {
@@ -267,7 +268,7 @@ namespace HectorService
 
                 if (preset != null)
                 {
-                    foreach (var value in preset.values)
+                    foreach (var value in preset.values.ToList())
                     {
                         if (device.Options.ContainsKey(value.Key))
                         {
