@@ -54,13 +54,7 @@ namespace BriveTix.GraphicsObjects
                     }
                 }
 
-                VideoFrame vFrame = new VideoFrame(bmp.Width, bmp.Height);
-
-                BitmapData bData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-
-                VideoFrame.memcpyWin(vFrame.FramePtr, bData.Scan0, (System.UIntPtr)(ulong)(bmp.Width * bmp.Height * 3));
-
-                bmp.UnlockBits(bData);
+                VideoFrame vFrame = new VideoFrame(bmp);
 
                 var gFrame = new GraphicsFrame(Properties.X, Properties.Y);
                 gFrame.BackgroundImage = vFrame;
