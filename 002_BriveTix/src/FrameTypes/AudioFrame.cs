@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using System;
 using System.Drawing;
 using System.Linq;
@@ -14,6 +15,7 @@ namespace BriveTix.FrameTypes
         /// <summary>
         /// A raw pointer to the audio data
         /// </summary>
+        [JsonIgnore]
         public IntPtr AudioPtr;
 
         /// <summary>
