@@ -30,10 +30,8 @@ namespace GCP
 
         static readonly JsonSerializerSettings _jsonSettings = new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore };
 
-        public string Name;
-        public string Path;
-        public int Port;
-
+        readonly string _path;
+        readonly int _port;
         readonly object _handler;
         readonly Func<TCPCommand, TCPCommand, bool> _filter;
         readonly List<StreamWriter> _clients = new List<StreamWriter>();
@@ -43,9 +41,8 @@ namespace GCP
 
         public GCPServer(string name, int port, object handler, Func<TCPCommand, TCPCommand, bool> filter, string path)
         {
-            Name = name;
-            Port = port;
-            Path = path;
+            _port = port;
+            _path = path;
             _handler = handler;
             _filter = filter;
 
@@ -76,12 +73,12 @@ namespace GCP
             _messageReady.Set();
             lock (_ports)
             {
-                if (_ports.TryGetValue(Port, out PortListener portListener))
+                if (_ports.TryGetValue(_port, out PortListener portListener))
                 {
                     portListener.Servers.Remove(this);
                     if (portListener.Servers.Count == 0)
                     {
-                        _ports.Remove(Port);
+                        _ports.Remove(_port);
                         portListener.Listener.Stop();
                     }
                 }
@@ -138,7 +135,7 @@ namespace GCP
                             string path = (string)request["path"];
                             lock (_ports)
                             {
-                                var found = portListener.Servers.FirstOrDefault(s => s.Path == path);
+                                var found = portListener.Servers.FirstOrDefault(s => s._path == path);
                                 if (found == null)
                                 {
                                     throw new ArgumentException("No server at path " + path);

@@ -8,13 +8,14 @@ namespace GCP
     {
         public string Command;
         public List<object> Payload;
-        public object Data;
 
+        /// <summary>
+        /// The third argument is taken as the callers give it (null) and not used.
+        /// </summary>
         public TCPCommand(string command, List<object> payload, object data = null)
         {
             Command = command;
             Payload = payload;
-            Data = data;
         }
     }
 }

@@ -346,7 +346,14 @@ namespace HectorService
             {
                 ServerInfo.TimeSent = DateTime.Now;
                 var beat = ServerInfo.toSerializedData();
-                _heartbeatClient.Send(beat, beat.Length, HeartbeatAddress, HeartbeatPort);
+                try
+                {
+                    _heartbeatClient.Send(beat, beat.Length, HeartbeatAddress, HeartbeatPort);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Stop closed the socket.
+                }
             }, null, 0, 1000);
 
             new Thread(() =>
@@ -356,7 +363,17 @@ namespace HectorService
                     while (true)
                     {
                         IPEndPoint sender = null;
-                        var beat = Heartbeat.Deserialize(_heartbeatClient.Receive(ref sender));
+                        byte[] datagram = _heartbeatClient.Receive(ref sender);
+                        Heartbeat beat;
+                        try
+                        {
+                            beat = Heartbeat.Deserialize(datagram);
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine("Not a heartbeat from " + sender + ": " + e.Message);
+                            continue;
+                        }
                         if (beat.ServerGuid != ServerInfo.ServerGuid)
                         {
                             bool firstHeard = !_serverList.ContainsKey(beat.ServerGuid.ToString());
@@ -456,9 +473,9 @@ namespace HectorService
                         stream.Write(Encoding.ASCII.GetBytes("OK"), 0, 2);
                     }
                 }
-                catch (IOException)
+                catch (Exception e)
                 {
-                    // The sending server went away.
+                    Console.WriteLine("Frame input closed: " + e.Message);
                 }
             }
         }
