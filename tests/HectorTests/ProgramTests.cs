@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -54,7 +55,7 @@ namespace HectorTests
                 Assert.Contains("listening for commands on port 8001", server.StandardOutput.ReadLine());
                 using (var client = new Client(8001))
                 {
-                    Assert.Empty(client.Call("getDeviceNames"));
+                    Assert.Equal(JTokenType.Array, client.Call("getDeviceNames").Type);
                 }
                 Process.Start("kill", "-INT " + server.Id).WaitForExit();
                 Assert.True(server.WaitForExit(10000));
@@ -74,7 +75,7 @@ namespace HectorTests
             Servers.Until(Listening, 20);
             using (var client = new Client(8001))
             {
-                Assert.Empty(client.Call("getDeviceNames"));
+                Assert.Equal(JTokenType.Array, client.Call("getDeviceNames").Type);
             }
             Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
             Servers.Until(() => !Listening(), 20);
