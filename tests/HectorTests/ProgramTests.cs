@@ -29,7 +29,6 @@ namespace HectorTests
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(start);
         }
 
