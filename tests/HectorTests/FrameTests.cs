@@ -65,6 +65,14 @@ namespace HectorTests
             Assert.Equal(4f, graphics.Properties.Y);
             Assert.Equal(2f, graphics.Children.Single().Properties.Y);
             Assert.Empty(RoundTrip(new GraphicsObjectFrame()).Objects);
+            var objects = new GraphicsObjectFrame();
+            var group = new GraphicsGroup();
+            group.Children.Add(new GraphicsText("child") { Properties = new GraphicsObjectProperties(5, 6, 1, 1, 1) });
+            objects.Objects.Add(new GraphicsText("News"));
+            objects.Objects.Add(group);
+            objects = RoundTrip(objects);
+            Assert.Equal("News", ((GraphicsText)objects.Objects[0]).Text);
+            Assert.Equal(5f, ((GraphicsGroup)objects.Objects[1]).Children.Single().Properties.X);
 
             var metadata = new MetadataFrame();
             metadata.Data["title"] = "News";

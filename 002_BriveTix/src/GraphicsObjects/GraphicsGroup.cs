@@ -1,4 +1,5 @@
 using BriveTix.FrameTypes;
+using Newtonsoft.Json;
 using System.Collections.Generic;
 
 
@@ -6,6 +7,7 @@ namespace BriveTix.GraphicsObjects
 {
     public class GraphicsGroup : GraphicsObject
     {
+        [JsonProperty(ItemTypeNameHandling = TypeNameHandling.Auto)]
         public List<GraphicsObject> Children;
 
         public GraphicsGroup()
