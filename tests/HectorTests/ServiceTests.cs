@@ -116,7 +116,7 @@ namespace HectorTests
             {
                 Assert.Contains("Unknown command", (string)client.Answer("noSuchCommand")["error"]);
                 Assert.Contains("Unknown command", (string)client.Answer("getDeviceNames", "extra")["error"]);
-                Assert.NotNull(client.Answer("toggleMonitor", "no such connection")["error"]);
+                Assert.NotNull(client.Answer("continueFileUpload", "0", "x", "f.txt", "not base64")["error"]);
                 Assert.NotNull(client.Answer("setTransportPosition", "not a number")["error"]);
                 Assert.NotEmpty(client.Call("getDeviceNames"));
             }

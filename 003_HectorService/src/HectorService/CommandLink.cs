@@ -232,7 +232,7 @@ namespace HectorService
 
         public void toggleMonitor(string connectionGuid)
         {
-            if (IOConnection.AllConnections != null)
+            if (IOConnection.AllConnections != null && IOConnection.AllConnections.ContainsKey(connectionGuid))
             {
                 IOConnection.AllConnections[connectionGuid].ToggleMonitor();
             }
@@ -240,7 +240,7 @@ namespace HectorService
 
         public void toggleRecord(string connectionGuid)
         {
-            if (IOConnection.AllConnections != null)
+            if (IOConnection.AllConnections != null && IOConnection.AllConnections.ContainsKey(connectionGuid))
             {
                 IOConnection.AllConnections[connectionGuid].RecordEnabled = !IOConnection.AllConnections[connectionGuid].RecordEnabled;
             }
@@ -324,7 +324,7 @@ namespace HectorService
 
         public bool connect(string fromConnectionGuid, string toConnectionGuid)
         {
-            if (IOConnection.AllConnections != null)
+            if (IOConnection.AllConnections != null && IOConnection.AllConnections.ContainsKey(fromConnectionGuid))
             {
                 var fromConnection = IOConnection.AllConnections[fromConnectionGuid];
 
@@ -334,8 +334,8 @@ namespace HectorService
                     return true;
                 }
 
-                var toConnection = IOConnection.AllConnections[toConnectionGuid];
-                if ((fromConnection.FrameType == toConnection.FrameType) || (toConnection.FrameType == typeof(GenericFrame)) || (fromConnection.LastFrameType == toConnection.FrameType))
+                IOConnection toConnection;
+                if (IOConnection.AllConnections.TryGetValue(toConnectionGuid, out toConnection) && ((fromConnection.FrameType == toConnection.FrameType) || (toConnection.FrameType == typeof(GenericFrame)) || (fromConnection.LastFrameType == toConnection.FrameType)))
                 {
                     fromConnection.ConnectedTo = toConnection;
                     return true;
@@ -377,7 +377,7 @@ namespace HectorService
         public void finishFileUpload(string deviceIndex, string guid, string filename)
         {
             int index;
-            if (int.TryParse(deviceIndex, out index))
+            if (int.TryParse(deviceIndex, out index) && index >= 0 && index < _parent.Devices.Count)
             {
                 foreach (var option in _parent.Devices[index].Options)
                 {
