@@ -68,6 +68,7 @@ namespace HectorTests
                 client.Call("setOption", device.Guid(), "Level", "0.5");
                 Assert.Equal("0.5", (string)client.WaitFor("OptionUpdated")[0]["Value"]);
                 Assert.Equal(0.5f, Device(device).Options["Level"].RawValue);
+                Assert.Equal("", new IOOption("list", "-1", Device(device)).GetValue());
 
                 string optionGuid = (string)device["Options"]["Level"]["guid"];
                 client.Call("setOptionByGuid", optionGuid, "0.25");
@@ -138,6 +139,7 @@ namespace HectorTests
 
                 Assert.True((bool)client.Call("connect", output, second.Connection("In").Guid()));
                 Assert.Same(IOConnection.AllConnections[second.Connection("In").Guid()], IOConnection.AllConnections[output].ConnectedTo);
+                Assert.Equal(new[] { true, false }, new[] { typeof(VideoFrame), typeof(AudioFrame) }.Select(IOConnection.AllConnections[output].CanAcceptFrame));
                 Assert.False((bool)client.Call("connect", output, controllerIn.Guid()));
                 Assert.True((bool)client.Call("connect", output, serverIn.Guid()));
                 Assert.True((bool)client.Call("connect", output, ""));
@@ -210,6 +212,36 @@ namespace HectorTests
                 });
                 Assert.Equal(style != "None", between);
                 Assert.True(style == "None" || (DateTime.Now - started).TotalSeconds > 0.3);
+            }
+        }
+
+        [Fact]
+        public void PresetLoadedAgainWhileAnimatingTellsClientsOfEveryOptionAndStops()
+        {
+            using (var client = new Client(Servers.A.CommandPort))
+            {
+                var device = client.Call("addDeviceToRack", Sample);
+                var gain = new IOOption("float", "10", Device(device));
+                Device(device).Options.Add("Gain", gain);
+                Device(device).AnimationTime = 0.6;
+                client.Call("setAnimationStyle", device.Guid(), "Linear");
+                client.Call("setOption", device.Guid(), "Level", "10");
+                client.Call("createPreset", device.Guid());
+                client.Call("setOption", device.Guid(), "Level", "0");
+                client.Call("setOption", device.Guid(), "Gain", "0");
+                string preset = Device(device).Presets[0].guid.ToString();
+
+                client.Call("loadPreset", device.Guid(), preset);
+                Thread.Sleep(200);
+                client.Call("loadPreset", device.Guid(), preset);
+                // The second float option reaches clients on its way too, not only the first.
+                client.WaitFor("OptionUpdated", p => (string)p[0]["guid"] == gain.guid && (string)p[0]["Value"] != "0" && (string)p[0]["Value"] != "10");
+                Servers.Until(() => gain.Value == "10");
+
+                // Neither animation goes on setting values once both are over.
+                client.Call("setOption", device.Guid(), "Level", "3");
+                Thread.Sleep(100);
+                Assert.Equal("3", Device(device).Options["Level"].Value);
             }
         }
 

@@ -148,7 +148,7 @@ namespace BriveTix.IO {
 
         public bool CanAcceptFrame(Type frameType) {
 
-            if (AcceptedFrameTypes.Contains(FrameType)) { 
+            if (AcceptedFrameTypes.Contains(frameType)) { 
                 return true;
             }
             return false;

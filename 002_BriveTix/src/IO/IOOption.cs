@@ -129,7 +129,7 @@ namespace BriveTix.IO {
                 case "list":
                     int index;
                     if(int.TryParse(Value, out index)) {
-                        if(Data.Count > index) {
+                        if(index >= 0 && Data.Count > index) {
                             return Data[index];
                         }
                     }

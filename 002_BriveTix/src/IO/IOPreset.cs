@@ -113,7 +113,13 @@ namespace BriveTix.IO {
 
             double PiOver2 = Math.PI / 2.0;
 
-            _actionTimer = new Helpers.PrecisionTimer();
+            // A still running animation of this preset is stopped; each timer's handler stops
+            // only its own timer.
+            if (_actionTimer != null) {
+                _actionTimer.Stop();
+            }
+            var actionTimer = new Helpers.PrecisionTimer();
+            _actionTimer = actionTimer;
             _actionTimer.Interval = 3;
 
             // tSpan is computed after the start, so the first tick uses a near-zero progress and
@@ -153,6 +159,7 @@ namespace BriveTix.IO {
                        device.TransitionRender(curDelta);
 
                        //Move all the values towards their final position
+                       bool sendToClients = (DateTime.Now - lastSend).TotalMilliseconds >= 200;
                        foreach (var value in startPos) {
 
                            double totalDelta = (endPos[value.Key] - value.Value);
@@ -179,20 +186,22 @@ namespace BriveTix.IO {
                            // Clients are updated at most every 200 ms and the other steps change
                            // values locally. For example, animating from 0 to 10 with a curve of
                            // 0.25 gives 2.5.
-                           if ((DateTime.Now - lastSend).TotalMilliseconds >= 200) {
+                           if (sendToClients) {
                                device.SetOption(value.Key, (float)curPos, false, false);
                                Thread.Sleep(1);
-                               lastSend = DateTime.Now;
                            } else {
                                device.SetOption(value.Key, (float)curPos, false, true);
                            }
+                       }
+                       if (sendToClients) {
+                           lastSend = DateTime.Now;
                        }
 
                        tSpan = DateTime.Now - startTime;
                    } else {
                        finalPos();
-                       _actionTimer.Stop();
-                       _actionTimer.Dispose();
+                       actionTimer.Stop();
+                       actionTimer.Dispose();
                    }
                };
 
