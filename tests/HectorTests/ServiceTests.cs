@@ -172,6 +172,8 @@ namespace HectorTests
                 Assert.Equal(scratch.Data[1], scratch.GetValue());
                 scratch.Value = "99";
                 Assert.Equal("", scratch.GetValue());
+                scratch.Value = "-1";
+                Assert.Equal("", scratch.GetValue());
             }
         }
     }

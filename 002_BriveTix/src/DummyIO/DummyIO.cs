@@ -75,8 +75,7 @@ namespace BriveTix.DummyIO
             if(type == "list")
             {
                 int val;
-                // A negative index passes the Count check and makes the indexer throw.
-                if(int.TryParse(this.Value, out val) && this.Data.Count > val)
+                if(int.TryParse(this.Value, out val) && val >= 0 && this.Data.Count > val)
                 {
                     return this.Data[val];
                 }
