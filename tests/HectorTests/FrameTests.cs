@@ -108,6 +108,14 @@ namespace HectorTests
                 compressed.Decompress(f => decompressed = (VideoFrame)f, e => throw e);
                 Assert.Equal(alpha, decompressed.ContainsAlpha);
                 AssertSame(picture, decompressed.GetBitmap(), 40);
+                if (alpha)
+                {
+                    // A frame too small for the decoded pixels is left unwritten.
+                    var tooSmall = new VideoFrame(width, 8) { ContainsAlpha = true };
+                    bool written = false;
+                    tooSmall.Decompress(compressed.DataPtr, (int)compressed.DataLength, f => written = true, e => throw e);
+                    Assert.False(written);
+                }
             }
         }
 
@@ -136,6 +144,8 @@ namespace HectorTests
             text.Text = "Hello world";
             Assert.True(text.Output.BackgroundImage.ContainsAlpha);
             Assert.True(text.Output.BackgroundImage.Width > 20);
+            text.Text = "";
+            Assert.Equal(1, text.Output.BackgroundImage.Width);
 
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
             using (var picture = Picture(7, 5))

@@ -38,9 +38,13 @@ namespace BriveTix.GraphicsObjects
                 if (_filePath.StartsWith("http://") || _filePath.StartsWith("https://"))
                 {
                     WebRequest request = WebRequest.Create(_filePath);
-                    WebResponse response = request.GetResponse();
-                    Stream responseStream = response.GetResponseStream();
-                    bmp = new Bitmap(responseStream);
+                    // A Bitmap may read its stream for as long as it lives, so it is copied before
+                    // the response is closed.
+                    using (WebResponse response = request.GetResponse())
+                    using (Bitmap received = new Bitmap(response.GetResponseStream()))
+                    {
+                        bmp = new Bitmap(received);
+                    }
                 }
                 else
                 {
@@ -55,6 +59,7 @@ namespace BriveTix.GraphicsObjects
                 }
 
                 VideoFrame vFrame = new VideoFrame(bmp);
+                bmp.Dispose();
 
                 var gFrame = new GraphicsFrame(Properties.X, Properties.Y);
                 gFrame.BackgroundImage = vFrame;

@@ -59,10 +59,14 @@ namespace BriveTix.GraphicsObjects
         {
             Size txtSize = TextRenderer.MeasureText(_text, Font);
 
-            Bitmap bmp = new Bitmap(txtSize.Width, txtSize.Height, PixelFormat.Format32bppArgb);
+            // Empty text measures 0 x 0, so the picture is at least one transparent pixel.
+            Bitmap bmp = new Bitmap(Math.Max(txtSize.Width, 1), Math.Max(txtSize.Height, 1), PixelFormat.Format32bppArgb);
             Graphics g = Graphics.FromImage(bmp);
+            SolidBrush brush = new SolidBrush(ForeColor);
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-            g.DrawString(_text, Font, new SolidBrush(ForeColor), new Point(0, 0));
+            g.DrawString(_text, Font, brush, new Point(0, 0));
+            brush.Dispose();
+            g.Dispose();
 
             VideoFrame vFrame = new VideoFrame(bmp.Width, bmp.Height, true);
 
@@ -71,6 +75,7 @@ namespace BriveTix.GraphicsObjects
             VideoFrame.memcpyWin(vFrame.FramePtr, bData.Scan0, (UIntPtr)(ulong)(bmp.Width * bmp.Height * 4));
 
             bmp.UnlockBits(bData);
+            bmp.Dispose();
 
 			var gFrame = new GraphicsFrame(Properties.X, Properties.Y);
             gFrame.Properties = Properties.Clone();

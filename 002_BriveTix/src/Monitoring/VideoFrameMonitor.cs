@@ -6,7 +6,7 @@ using System.Threading;
 namespace BriveTix.Monitoring {
     /// <summary>
     /// Hands the latest frame to a consumer thread; frames that arrive faster than they are read
-    /// overwrite each other, so only the newest is seen.
+    /// overwrite each other, so only the newest is seen and the overwritten ones are disposed.
     /// </summary>
     public class VideoFrameMonitor {
 
@@ -24,8 +24,11 @@ namespace BriveTix.Monitoring {
         }
 
         public void DisplayFrame(VideoFrame vFrame) {
-            CurrentFrame = vFrame.GetBitmap(_width, _height);
+            Image unread = Interlocked.Exchange(ref CurrentFrame, vFrame.GetBitmap(_width, _height));
             frameReady.Set();
+            if (unread != null) {
+                unread.Dispose();
+            }
         }
 
         /// <summary>
@@ -35,14 +38,17 @@ namespace BriveTix.Monitoring {
         public void DisplayFrame(Image img) {
 
             if (img != null) {
-                CurrentFrame = (Image)img.Clone();
+                Image unread = Interlocked.Exchange(ref CurrentFrame, (Image)img.Clone());
                 frameReady.Set();
+                if (unread != null) {
+                    unread.Dispose();
+                }
             }
         }
 
         /// <summary>
-        /// Blocks until a frame arrives, then yields it; the loop never exits because running is
-        /// never cleared.
+        /// Blocks until a frame arrives, then yields it to the caller, who then owns it; the loop
+        /// never exits because running is never cleared.
         /// </summary>
         public IEnumerable<Image> VideoFrames() {
             
@@ -51,7 +57,10 @@ namespace BriveTix.Monitoring {
 
                 frameReady.Reset();
                 
-                yield return CurrentFrame;
+                Image frame = Interlocked.Exchange(ref CurrentFrame, null);
+                if (frame != null) {
+                    yield return frame;
+                }
             }
         }
     }

@@ -74,6 +74,7 @@ namespace BriveTix.Helpers.VideoDecoders
                                 if (size_needed > frameInfo.vFrame.DataLength)
                                 {
                                     Console.WriteLine("Allocated video frame is not big enough ("+frameInfo.vFrame.DataLength+", "+size_needed+" needed.");
+                                    return;
                                 }
                                 
                                 BriveTix.Helpers.VideoConversion.YUY2toBGRA(frameInfo.vFrame.DataPtr, ptr, frameInfo.vFrame.Width, frameInfo.vFrame.Height);
