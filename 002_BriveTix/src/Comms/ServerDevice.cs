@@ -108,13 +108,10 @@ namespace BriveTix.Comms
             this.OutputConnections.Add(connection);
             connection.OnConnectionChanged = () =>
             {
-                // Any current link is dropped before reconnecting, so each output has at most one
-                // socket.
-                if (this.OutputClients[index].Connected)
-                {
-                    this.OutputClients[index].Close();
-                    this.OutputClients[index] = new TcpClient();
-                }
+                // Any earlier link is dropped before reconnecting, so each output has at most one
+                // socket, and one whose remote has gone is not reused.
+                this.OutputClients[index].Close();
+                this.OutputClients[index] = new TcpClient();
 
                 // Only a connection to another ServerDevice opens a TCP link; other targets just
                 // leave the client disconnected.
@@ -123,16 +120,13 @@ namespace BriveTix.Comms
                     ServerDevice remoteDevice = (ServerDevice)connection.ConnectedTo.ParentDevice;
                     if (remoteDevice.ServerInfo != null)
                     {
-                        // Skips outputs whose index has no matching port on the remote server.
-                        if (index >= remoteDevice.ServerInfo.TCPPorts.Count)
-                            return;
-
                         int portIndex;
                         // The remote connection name must look like "In 3"; index 1 of the split
                         // is its 1-based number, so "In 3" uses TCPPorts[2].
                         if (int.TryParse(connection.ConnectedTo.Name.Split(' ')[1], out portIndex))
                         {
                             portIndex = portIndex - 1;
+                            // Skips inputs that have no matching port on the remote server.
                             if (portIndex < remoteDevice.ServerInfo.TCPPorts.Count)
                             {
                                 // 5242880 bytes is 5 MiB, so large binary payloads can sit in the
@@ -218,13 +212,16 @@ namespace BriveTix.Comms
                         // Don't return until we read and verify a response. This is controlling the pace of our sending stream.
                         byte[] responseBuffer = new byte[2];
                         // Blocks until the peer sends its two-byte reply, which holds back the
-                        // next frame; this can return fewer than two bytes.
-                        ns.Read(responseBuffer, 0, 2);
+                        // next frame; a reply that comes in two parts is read in two.
+                        if (ns.Read(responseBuffer, 0, 2) == 1)
+                        {
+                            ns.Read(responseBuffer, 1, 1);
+                        }
                         string response = Encoding.ASCII.GetString(responseBuffer);
 
                         bool okay = response == "OK";
-                        // Returns true once the frame is written, whatever the reply says.
-                        return true;
+                        // The frame counts as sent only when the peer answers "OK".
+                        return okay;
                     }
                 }
                 return false;

@@ -165,7 +165,8 @@ namespace BriveTix.IO {
 
         /// <summary>
         /// Clears the monitoring flag on every other connection before marking this one, keeping a
-        /// single monitored connection per device. A new monitor task is started on every call.
+        /// single monitored connection per device. A monitor task is started only when none runs;
+        /// one that StopMonitor has woken is waited for first.
         /// </summary>
         public void StartMonitor(IOConnection currentConnection) {
             foreach (var conn in Connections) {
@@ -185,8 +186,13 @@ namespace BriveTix.IO {
             }
 
 
-            isMonitoring = true;
-            startMonitorThread();
+            if (!isMonitoring) {
+                if (MonitorTask != null) {
+                    MonitorTask.Wait();
+                }
+                isMonitoring = true;
+                startMonitorThread();
+            }
         }
 
         /// <summary>
