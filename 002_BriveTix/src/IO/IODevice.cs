@@ -188,7 +188,7 @@ namespace BriveTix.IO {
 
             if (!isMonitoring) {
                 if (MonitorTask != null) {
-                    MonitorTask.Wait();
+                    Task.WaitAny(MonitorTask);
                 }
                 isMonitoring = true;
                 startMonitorThread();
