@@ -48,7 +48,7 @@ namespace HectorTests
         [Fact]
         public void ConsoleServerRunsUntilInterrupted()
         {
-            var server = Run(OutputFolder("001_HectorServer"), "mono", "HectorServer.exe");
+            var server = Run(OutputFolder("HectorServer"), "mono", "HectorServer.exe");
             try
             {
                 Assert.Contains("listening for commands on port 8001", server.StandardOutput.ReadLine());
@@ -68,7 +68,7 @@ namespace HectorTests
         [Fact]
         public void ServiceStartsAndStops()
         {
-            string folder = OutputFolder("003_HectorService");
+            string folder = OutputFolder("HectorService");
             string lockFile = Path.Combine(Path.GetTempPath(), "hector-" + Guid.NewGuid() + ".lock");
             Run(folder, "mono-service", "-l:" + lockFile + " -d:" + folder + " HectorService.exe").WaitForExit();
             Servers.Until(Listening, 20);
