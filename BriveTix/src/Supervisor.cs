@@ -47,7 +47,7 @@ namespace BriveTix {
             foreach (var port in ServerInfo.TCPPorts) {
                 if (!_usedPorts.Contains(port)) {
                     _usedPorts.Add(port);
-                    return (int)port;
+                    return port;
                 }
             }
             return -1;

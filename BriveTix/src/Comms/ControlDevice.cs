@@ -18,11 +18,11 @@ namespace BriveTix.Comms
             this.Connections.Add(inputPort);
 
             // Route frame arrival.
-            inputPort.OnFrameArrived = (BriveTix.FrameTypes.GenericFrame frame) =>
+            inputPort.OnFrameArrived = (GenericFrame frame) =>
             {
                 // The cast is direct; the port is declared for ControllerFrame, and any other
                 // frame type throws here.
-                BriveTix.FrameTypes.ControllerFrame controlFrame = (BriveTix.FrameTypes.ControllerFrame)frame;
+                ControllerFrame controlFrame = (ControllerFrame)frame;
                 controlCallback(controlFrame);
                 // Returning true reports the frame as handled.
                 return true;

@@ -14,14 +14,14 @@ namespace BriveTix.Comms
     public class ServerDevice : IODevice
     {
         public Heartbeat ServerInfo;
-        [JsonIgnore] public List<System.Net.Sockets.TcpClient> OutputClients;
-        [JsonIgnore] public List<IO.IOConnection> InputConnections;
-        [JsonIgnore] public List<IO.IOConnection> OutputConnections;
-        public BriveTix.IO.IOOption ScratchDrive;
+        [JsonIgnore] public List<TcpClient> OutputClients;
+        [JsonIgnore] public List<IOConnection> InputConnections;
+        [JsonIgnore] public List<IOConnection> OutputConnections;
+        public IOOption ScratchDrive;
         public ServerDevice() : base()
         {
-            OutputConnections = new List<BriveTix.IO.IOConnection>();
-            InputConnections = new List<BriveTix.IO.IOConnection>();
+            OutputConnections = new List<IOConnection>();
+            InputConnections = new List<IOConnection>();
             OutputClients = new List<TcpClient>();
             this.Name = "Server Device";
 
@@ -43,7 +43,7 @@ namespace BriveTix.Comms
             // The scratch drive will be configurable. It defaults to the system temp folder, but on Linux OSes this is sometimes lost
             // and needs to be reconfigured (especially if the device is monitoring lots of video files.) To ensure that we don't run out of space,
             // we can configure which drive the IO will store scratch data onto.
-            ScratchDrive = new IO.IOOption("list", "", this, "list");
+            ScratchDrive = new IOOption("list", "", this, "list");
 
             // The empty first entry is list index 0, which means no drive is chosen.
             ScratchDrive.Data.Add("");
@@ -53,7 +53,7 @@ namespace BriveTix.Comms
             }
 
             // The chosen drive name, or an empty string, is saved under the "Scratch" setting.
-            ScratchDrive.OnValueChanged = (BriveTix.IO.IOOption value) =>
+            ScratchDrive.OnValueChanged = (IOOption value) =>
             {
                 // Change the server's base working directory to which ever folder was selected.
                 Settings.SetSetting("Scratch", value.GetValue());
@@ -63,7 +63,7 @@ namespace BriveTix.Comms
 
 
             IOOption option = new IOOption("bool", "true", this, "toggle");
-            option.OnValueChanged = (BriveTix.IO.IOOption changed) =>
+            option.OnValueChanged = (IOOption changed) =>
             {
                 // A value that does not parse as a bool leaves the setting unchanged.
                 if (bool.TryParse(changed.Value, out bool result))
@@ -75,7 +75,7 @@ namespace BriveTix.Comms
             this.Options.Add("HW Compression", option);
 
             option = new IOOption("bool", "true", this, "toggle");
-            option.OnValueChanged = (BriveTix.IO.IOOption changed) =>
+            option.OnValueChanged = (IOOption changed) =>
             {
                 if (bool.TryParse(changed.Value, out bool result))
                 {
@@ -94,7 +94,7 @@ namespace BriveTix.Comms
 
         void CreateInput(int index)
         {
-            IO.IOConnection inputConnection = new BriveTix.IO.IOConnection(this, BriveTix.IO.ConnectionType.Collector, typeof(GenericFrame));
+            IOConnection inputConnection = new IOConnection(this, ConnectionType.Collector, typeof(GenericFrame));
             inputConnection.Name = "In " + (index + 1).ToString();
             this.Connections.Add(inputConnection);
             this.InputConnections.Add(inputConnection);
@@ -102,7 +102,7 @@ namespace BriveTix.Comms
 
         unsafe void CreateOutput(int index)
         {
-            IO.IOConnection connection = new BriveTix.IO.IOConnection(this, BriveTix.IO.ConnectionType.Generator, typeof(GenericFrame));
+            IOConnection connection = new IOConnection(this, ConnectionType.Generator, typeof(GenericFrame));
             connection.Name = "Out " + (index + 1).ToString();
             this.Connections.Add(connection);
             this.OutputConnections.Add(connection);
@@ -142,7 +142,7 @@ namespace BriveTix.Comms
                 }
             };
 
-            connection.OnFrameArrived = (BriveTix.FrameTypes.GenericFrame frame) =>
+            connection.OnFrameArrived = (GenericFrame frame) =>
             {
                 // Returns false when this output has no live TCP link.
                 if (this.OutputClients[index] != null)
@@ -203,7 +203,7 @@ namespace BriveTix.Comms
                             // The managed buffer is pinned so the native copy can write into it.
                             fixed (byte* dArr = dataBuffer)
                             {
-                                FrameTypes.VideoFrame.memcpyWin((IntPtr)dArr, frame.DataPtr, (UIntPtr)frame.DataLength);
+                                VideoFrame.memcpyWin((IntPtr)dArr, frame.DataPtr, (UIntPtr)frame.DataLength);
                             }
 
                             ns.Write(dataBuffer, 0, dataBuffer.Length);
@@ -219,9 +219,8 @@ namespace BriveTix.Comms
                         }
                         string response = Encoding.ASCII.GetString(responseBuffer);
 
-                        bool okay = response == "OK";
                         // The frame counts as sent only when the peer answers "OK".
-                        return okay;
+                        return response == "OK";
                     }
                 }
                 return false;

@@ -71,8 +71,7 @@ namespace BriveTix.DummyIO
         /// <returns></returns>
         public string GetValue()
         {
-            string type = this.DataType;
-            if(type == "list")
+            if(this.DataType == "list")
             {
                 int val;
                 if(int.TryParse(this.Value, out val) && val >= 0 && this.Data.Count > val)

@@ -93,19 +93,19 @@ namespace BriveTix.FrameTypes
 
                         // Each column picks a sample frame by scaling, so 4000 samples across 400
                         // columns reads frame 100 at column 10; frames interleave two shorts.
-                        int index = (int)Math.Floor(x * ((double)NumSamples/(double)width));
+                        int index = (int)Math.Floor(x * ((double)NumSamples/width));
 
 
                         short ch1 = p[index * 2];
                         short ch2 = p[index * 2 + 1];
 
-                        int index2 = (int)Math.Round((ch1 + 32768) / 65535.0 * (height/2.0));
-                        bitmap.SetPixel(x, index2, Color.Green);
+                        int row = (int)Math.Round((ch1 + 32768) / 65535.0 * (height/2.0));
+                        bitmap.SetPixel(x, row, Color.Green);
 
                         // The second channel is drawn in the lower half, shifted by the integer
                         // height/2 and clamped to the last row.
-                        index2 = (int)Math.Min(Math.Round((ch2 + 32768) / 65535.0 * (height/2.0) + (height/2)), height -1);
-                        bitmap.SetPixel(x, index2, Color.Green);
+                        row = (int)Math.Min(Math.Round((ch2 + 32768) / 65535.0 * (height/2.0) + (height/2)), height -1);
+                        bitmap.SetPixel(x, row, Color.Green);
                     }
 
                 }

@@ -23,7 +23,7 @@ namespace BriveTix.FrameTypes
 
             DataPtr = Marshal.AllocHGlobal(size);
 
-            VideoFrame.memcpyWin(DataPtr, dataPtr, (UIntPtr)(ulong)size);
+            VideoFrame.memcpyWin(DataPtr, dataPtr, (UIntPtr)size);
             DataLength = (uint)size;
 
             FrameData = frameData;

@@ -70,8 +70,7 @@ namespace BriveTix.GraphicsObjects
         {
             guid = Guid.NewGuid();
 
-            var t = Properties.GetType();
-            fInfo = t.GetFields();
+            fInfo = Properties.GetType().GetFields();
         }
 
         [JsonConstructor]
@@ -79,8 +78,7 @@ namespace BriveTix.GraphicsObjects
         {
             this.guid = guid;
 
-            var t = Properties.GetType();
-            fInfo = t.GetFields();
+            fInfo = Properties.GetType().GetFields();
         }
 
         public void Update(GraphicsObject newObject, bool animate)

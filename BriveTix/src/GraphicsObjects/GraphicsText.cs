@@ -72,7 +72,7 @@ namespace BriveTix.GraphicsObjects
 
             var bData = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
 
-            VideoFrame.memcpyWin(vFrame.FramePtr, bData.Scan0, (UIntPtr)(ulong)(bmp.Width * bmp.Height * 4));
+            VideoFrame.memcpyWin(vFrame.FramePtr, bData.Scan0, (UIntPtr)(bmp.Width * bmp.Height * 4));
 
             bmp.UnlockBits(bData);
             bmp.Dispose();

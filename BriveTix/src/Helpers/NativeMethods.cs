@@ -14,11 +14,11 @@ namespace BriveTix.Helpers
         /// The timer calls the callback on a native thread, so the delegate must stay referenced
         /// until TimeKillEvent runs, or it may be collected.
         /// </summary>
-        [System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "timeSetEvent", SetLastError = true)]
+        [DllImport("winmm.dll", EntryPoint = "timeSetEvent", SetLastError = true)]
         internal static extern uint TimeSetEvent(
             uint msDelay, uint msResolution, MultimediaTimerCallback callback,
             ref uint userCtx, uint eventType);
-        [System.Runtime.InteropServices.DllImport("winmm.dll", EntryPoint = "timeKillEvent", SetLastError = true)]
+        [DllImport("winmm.dll", EntryPoint = "timeKillEvent", SetLastError = true)]
         internal static extern void TimeKillEvent(uint uTimerId);
     }
 }

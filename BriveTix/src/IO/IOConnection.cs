@@ -188,7 +188,7 @@ namespace BriveTix.IO {
 
             var type = frame.GetType();
             if (LastFrameType != type) {
-                LastFrameType = frame.GetType();
+                LastFrameType = type;
                 ParentDevice.ConnectionUpdated(this);
             }
 

@@ -432,7 +432,7 @@ namespace BriveTix.IO {
         /// Builds the plugin catalogue entry. DeviceType must contain a dot, because package_url
         /// calls Substring on LastIndexOf(".") and a -1 would throw.
         /// </summary>
-        public BriveTix.Helpers.PluginData GetPluginData() {
+        public PluginData GetPluginData() {
             
 
             var name = this.DeviceType.Substring(this.DeviceType.LastIndexOf(".") + 1);
@@ -441,21 +441,21 @@ namespace BriveTix.IO {
             var connData = new Dictionary<string, Dictionary<string, string>>();
             foreach (var connection in this.Connections) {
 
-                var name2 = "";
+                var suffix = "";
                 var cNum = 0;
 
                 // Makes duplicate connection names unique, for example a second "In" becomes "In
                 // (1)" and a third "In (2)".
-                while (connData.ContainsKey(connection.Name + name2)) {
+                while (connData.ContainsKey(connection.Name + suffix)) {
                     cNum++;
-                    name2 = " (" + cNum + ")";
+                    suffix = " (" + cNum + ")";
                 }
 
 
-                connData.Add(connection.Name + name2, new Dictionary<string, string>());
-                connData[connection.Name + name2].Add("Type", connection.ConnType.ToString());
-                connData[connection.Name + name2].Add("DataType", connection.FrameType.ToString().Replace("BriveTix.FrameTypes.",""));
-                connData[connection.Name + name2].Add("Description", connection.Description);
+                connData.Add(connection.Name + suffix, new Dictionary<string, string>());
+                connData[connection.Name + suffix].Add("Type", connection.ConnType.ToString());
+                connData[connection.Name + suffix].Add("DataType", connection.FrameType.ToString().Replace("BriveTix.FrameTypes.",""));
+                connData[connection.Name + suffix].Add("Description", connection.Description);
             }
 
             var optionData = new Dictionary<string, Dictionary<string, string>>();
@@ -467,7 +467,7 @@ namespace BriveTix.IO {
                 
             }
 
-            var retValue = new BriveTix.Helpers.PluginData() {
+            var retValue = new PluginData() {
                 guid = PluginGUID,
                 name = name,
                 fullname = this.DeviceType,

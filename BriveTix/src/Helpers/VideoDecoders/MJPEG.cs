@@ -77,12 +77,12 @@ namespace BriveTix.Helpers.VideoDecoders
                                     return;
                                 }
                                 
-                                BriveTix.Helpers.VideoConversion.YUY2toBGRA(frameInfo.vFrame.DataPtr, ptr, frameInfo.vFrame.Width, frameInfo.vFrame.Height);
+                                VideoConversion.YUY2toBGRA(frameInfo.vFrame.DataPtr, ptr, frameInfo.vFrame.Width, frameInfo.vFrame.Height);
                                 frameInfo.Callback(frameInfo.vFrame);
                             }
                             else
                             {
-                                BriveTix.Helpers.VideoConversion.YUY2toBGR(frameInfo.vFrame.DataPtr, ptr, frameInfo.vFrame.Width, frameInfo.vFrame.Height);
+                                VideoConversion.YUY2toBGR(frameInfo.vFrame.DataPtr, ptr, frameInfo.vFrame.Width, frameInfo.vFrame.Height);
                                 frameInfo.Callback(frameInfo.vFrame);
                             }
                         }

@@ -49,7 +49,7 @@ namespace BriveTix.Helpers.VideoEncoders
                     Console.WriteLine("MJPEG Encoder pipeline starting: " + value);
                     pipelineIndex = value;
                     StartPipeline(value);
-                    var session = GetSession(pipelineIndex);
+                    GetSession(pipelineIndex);
                 };
 
                 _fCallback = delegate (IntPtr ptr, int size)
@@ -181,10 +181,10 @@ namespace BriveTix.Helpers.VideoEncoders
 
                 if (vFrame.ContainsAlpha)
                 {
-                    BriveTix.Helpers.VideoConversion.BGRAtoYUY2(yuy2_frame, vFrame.DataPtr, vFrame.Width, vFrame.Height);
+                    VideoConversion.BGRAtoYUY2(yuy2_frame, vFrame.DataPtr, vFrame.Width, vFrame.Height);
                 }
                 else
-                    BriveTix.Helpers.VideoConversion.BGRtoYUY2(yuy2_frame, vFrame.DataPtr, vFrame.Width, vFrame.Height);
+                    VideoConversion.BGRtoYUY2(yuy2_frame, vFrame.DataPtr, vFrame.Width, vFrame.Height);
 
 
                 vFrame.Pinned = false;
