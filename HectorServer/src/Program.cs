@@ -13,7 +13,7 @@ namespace HectorServer
         static void Main(string[] args)
         {
             mainProgram = new Main();
-            Console.CancelKeyPress += new ConsoleCancelEventHandler(Console_CancelKeyPress);            
+            Console.CancelKeyPress += Console_CancelKeyPress;
             keyCheck = new Timer(100);
             keyCheck.Elapsed += KeyCheck_Elapsed;
             keyCheck.Start();

@@ -113,7 +113,7 @@ namespace HectorService
                 var device = IODevice.AllDevices[deviceGuid];
                 if (device.Options.ContainsKey(optionName))
                 {
-                    ControllerFrame controls = new ControllerFrame((ControllerFrame.CommandType)command, deviceID, channelID, controlID, controlValue, (double)normal);
+                    ControllerFrame controls = new ControllerFrame((ControllerFrame.CommandType)command, deviceID, channelID, controlID, controlValue, normal);
                     device.Options[optionName].ControlInfo = controls;
 
                     if (_parent.OptionControlLinks.ContainsKey(device.Options[optionName].guid))
@@ -156,13 +156,11 @@ namespace HectorService
 
             if (module != null)
             {
-                var PluginData = module.GetPluginData();
+                var pluginData = module.GetPluginData();
                 module.Shutdown();
 
                 PageBuilder pageBuilder = new PageBuilder();
-                string page = pageBuilder.BuildWebPage(PluginData, "ModulePageBuilder/Content/PluginData.html");
-
-                return page;
+                return pageBuilder.BuildWebPage(pluginData, "ModulePageBuilder/Content/PluginData.html");
             }
             return "";
         }
@@ -201,11 +199,11 @@ namespace HectorService
 
                 // remove the device from our topology also
                 RackIODevice foundDevice = null;
-                foreach (var RackIODevice in _parent.RackDevices)
+                foreach (var rackDevice in _parent.RackDevices)
                 {
-                    if (RackIODevice.device == device)
+                    if (rackDevice.device == device)
                     {
-                        foundDevice = RackIODevice;
+                        foundDevice = rackDevice;
                         break;
                     }
                 }
@@ -222,7 +220,7 @@ namespace HectorService
                 List<Object> payload = new List<Object>();
                 payload.Add(device.guid.ToString());
 
-                GCP.TCPCommand command = new TCPCommand("DeviceRemoved", payload, null);
+                TCPCommand command = new TCPCommand("DeviceRemoved", payload, null);
                 _parent.commServer.SendMessage(command);
 
                 return true;
