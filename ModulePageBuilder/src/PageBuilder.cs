@@ -37,13 +37,11 @@ namespace ModulePageBuilder
 					// leaves its tags untouched.
 					if (value.GetType() == typeof(String))
 					{
-						string tval = (string)value;
-						page = page.Replace("<%=" + field.Name + "%>", WebUtility.HtmlEncode(tval));
+						page = page.Replace("<%=" + field.Name + "%>", WebUtility.HtmlEncode((string)value));
 					}
 					else if (value.GetType() == typeof(int))
 					{
-						int tval = (int)value;
-						page = page.Replace("<%=" + field.Name + "%>", tval.ToString());
+						page = page.Replace("<%=" + field.Name + "%>", value.ToString());
 					}
 					else if (value.GetType() == typeof(List<string>))
 					{
@@ -52,61 +50,61 @@ namespace ModulePageBuilder
 						// The greedy ".*" does not cross newlines, so an open tag and its close
 						// must sit on one line. Two blocks for the same field on one line are
 						// taken as a single match.
-						Regex ieRegex = new Regex("<%" + field.Name + "%>.*<%\\/" + field.Name + "%>");
-						foreach (Match matches in ieRegex.Matches(page))
+						Regex blockRegex = new Regex("<%" + field.Name + "%>.*<%\\/" + field.Name + "%>");
+						foreach (Match match in blockRegex.Matches(page))
 						{
-							string block = matches.Value.Replace("<%" + field.Name + "%>", "").Replace("<%/" + field.Name + "%>", "");
+							string block = match.Value.Replace("<%" + field.Name + "%>", "").Replace("<%/" + field.Name + "%>", "");
 
 							string replaceblock = "";
-							foreach (var data1 in tval)
+							foreach (var item in tval)
 							{
-								string tblock = block.Replace("<%==Value%>", WebUtility.HtmlEncode(data1));
+								string tblock = block.Replace("<%==Value%>", WebUtility.HtmlEncode(item));
 								replaceblock += tblock;
 							}
 
-							page = page.Replace(matches.Value, replaceblock);
+							page = page.Replace(match.Value, replaceblock);
 						}
 					}
 					else if (value.GetType() == typeof(Dictionary<string, string>))
 					{
 						var tval = (Dictionary<string, string>)value;
 
-						Regex ieRegex = new Regex("<%" + field.Name + "%>.*<%\\/" + field.Name + "%>");
-						foreach (Match matches in ieRegex.Matches(page))
+						Regex blockRegex = new Regex("<%" + field.Name + "%>.*<%\\/" + field.Name + "%>");
+						foreach (Match match in blockRegex.Matches(page))
 						{
-							string block = matches.Value.Replace("<%" + field.Name + "%>", "").Replace("<%/" + field.Name + "%>", "");
+							string block = match.Value.Replace("<%" + field.Name + "%>", "").Replace("<%/" + field.Name + "%>", "");
 
 							string replaceblock = "";
-							foreach (var data1 in tval)
+							foreach (var item in tval)
 							{
-								string tblock = block.Replace("<%==Key%>", WebUtility.HtmlEncode(data1.Key)).Replace("<%==Value%>", WebUtility.HtmlEncode(data1.Value));
+								string tblock = block.Replace("<%==Key%>", WebUtility.HtmlEncode(item.Key)).Replace("<%==Value%>", WebUtility.HtmlEncode(item.Value));
 								replaceblock += tblock;
 							}
 
-							page = page.Replace(matches.Value, replaceblock);
+							page = page.Replace(match.Value, replaceblock);
 						}
 					}
 					else if (value.GetType() == typeof(Dictionary<string, Dictionary<string, string>>))
 					{
 						var tval = (Dictionary<string, Dictionary<string, string>>)value;
 
-						Regex ieRegex = new Regex("<%" + field.Name + "%>.*<%\\/" + field.Name + "%>");
-						foreach (Match matches in ieRegex.Matches(page))
+						Regex blockRegex = new Regex("<%" + field.Name + "%>.*<%\\/" + field.Name + "%>");
+						foreach (Match match in blockRegex.Matches(page))
 						{
-							string block = matches.Value.Replace("<%" + field.Name + "%>", "").Replace("<%/" + field.Name + "%>", "");
+							string block = match.Value.Replace("<%" + field.Name + "%>", "").Replace("<%/" + field.Name + "%>", "");
 
 							string replaceblock = "";
-							foreach (var data1 in tval)
+							foreach (var item in tval)
 							{
 								// The key is replaced first, so an inner entry named "Key" never
 								// sees its placeholder.
-								string tblock = block.Replace("<%==Key%>", WebUtility.HtmlEncode(data1.Key));
-								foreach (var data2 in data1.Value)
-									tblock = tblock.Replace("<%==" + data2.Key + "%>", WebUtility.HtmlEncode(data2.Value));
+								string tblock = block.Replace("<%==Key%>", WebUtility.HtmlEncode(item.Key));
+								foreach (var entry in item.Value)
+									tblock = tblock.Replace("<%==" + entry.Key + "%>", WebUtility.HtmlEncode(entry.Value));
 								replaceblock += tblock;
 							}
 
-							page = page.Replace(matches.Value, replaceblock);
+							page = page.Replace(match.Value, replaceblock);
 						}
 					}
 				}
@@ -129,11 +127,11 @@ namespace ModulePageBuilder
 			// Group 2 is the tag name and group 3 the enclosed text, matched lazily up to the
 			// first closing tag with the same name. Unregistered names fall back to the "*"
 			// modifier, and with neither, the tags are stripped and the text is kept.
-			Regex ieRegex = new Regex(@"(\[([^\[\]]*[^\[\]]*)\])([^\2]*?)(\[\/\2\])");
-			foreach (Match matches in ieRegex.Matches(text))
+			Regex tagRegex = new Regex(@"(\[([^\[\]]*[^\[\]]*)\])([^\2]*?)(\[\/\2\])");
+			foreach (Match match in tagRegex.Matches(text))
 			{
-				string key = matches.Groups[2].Value;
-				string msg = matches.Groups[3].Value;
+				string key = match.Groups[2].Value;
+				string msg = match.Groups[3].Value;
 
 				if (_modifiers.ContainsKey(key))
 				{
@@ -144,7 +142,7 @@ namespace ModulePageBuilder
 					msg = _modifiers["*"].Invoke(key, msg);
 				}
 
-				text = text.Replace(matches.Value, msg);
+				text = text.Replace(match.Value, msg);
 			}
 
 			return text;
