@@ -13,7 +13,7 @@ using Xunit;
 namespace HectorTests
 {
     /// <summary>
-    /// The commands a client sends to a started server (J3-J11).
+    /// The commands a client sends to a started server.
     /// </summary>
     public class CommandTests
     {

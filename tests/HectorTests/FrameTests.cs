@@ -15,7 +15,7 @@ using Xunit;
 namespace HectorTests
 {
     /// <summary>
-    /// Frames, pictures and graphics objects as module authors use them (J16-J20).
+    /// Frames, pictures and graphics objects as module authors use them.
     /// </summary>
     public class FrameTests
     {

@@ -15,8 +15,8 @@ using Xunit;
 namespace HectorTests
 {
     /// <summary>
-    /// Modules from the store (J13), and servers finding each other (J14) and sending frames to
-    /// each other's inputs (J15).
+    /// Modules from the store, and servers finding each other and sending frames to
+    /// each other's inputs.
     /// </summary>
     public class ServerTests
     {

@@ -16,7 +16,7 @@ using Xunit;
 namespace HectorTests
 {
     /// <summary>
-    /// What the library offers module authors beside frames (J21-J26), and the command server's
+    /// What the library offers module authors beside frames, and the command server's
     /// error lines.
     /// </summary>
     public class ServiceTests

@@ -10,7 +10,7 @@ using Xunit;
 namespace HectorTests
 {
     /// <summary>
-    /// J12: frames of record-enabled connections are recorded and played back into them.
+    /// Frames of record-enabled connections are recorded and played back into them.
     /// </summary>
     public class TransportTests
     {
